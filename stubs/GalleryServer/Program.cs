@@ -165,7 +165,8 @@ namespace GalleryServer
                 if (collection == null)
                     throw new HttpError(404, "图集不存在");
                 WriteBytes(context, 200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes("<html><body><h1>"
-                    + WebUtility.HtmlEncode(collection.Title) + "</h1><p>" + collection.Files.Count + " 张</p></body></html>"));
+                    + WebUtility.HtmlEncode(collection.Title) + "</h1><p>" + collection.Files.Count + " 张</p><p>"
+                    + WebUtility.HtmlEncode(collection.TopicSlug ?? "") + "</p></body></html>"));
             }
             else if (method == "GET" && path == "/api/app-updates/latest")
             {
