@@ -26,10 +26,11 @@ namespace FenraTec.Tests
 
         static Ui()
         {
-            // Settings and the session go to a folder of the test run's own.
+            // Settings, the session and Mono's registry go to a folder of the test run's own.
             string config = Path.Combine(Path.GetTempPath(), "FenraTec.Tests." + Process.GetCurrentProcess().Id);
             Directory.CreateDirectory(config);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(config, "registry"));
 
             Thread thread = new Thread(delegate()
             {
