@@ -517,8 +517,8 @@ namespace FenraTec
             this.splitContainer1.Name = "splitContainer1";
             this.splitContainer1.Panel1.Controls.Add(this.fileList);
             this.splitContainer1.Panel2.Controls.Add(this.tabPages);
-            this.splitContainer1.Size = new System.Drawing.Size(1200, 776);
-            this.splitContainer1.SplitterDistance = 360;
+            this.splitContainer1.Size = new System.Drawing.Size(1000, 676);
+            this.splitContainer1.SplitterDistance = 320;
             // 
             // fileList
             // 
@@ -539,7 +539,7 @@ namespace FenraTec
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 12F);
             this.AutoScaleMode = AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(1200, 800);
+            this.ClientSize = new System.Drawing.Size(1000, 700);
             this.Controls.Add(this.splitContainer1);
             this.Controls.Add(this.menuStrip1);
             this.MainMenuStrip = this.menuStrip1;
