@@ -231,25 +231,32 @@ namespace FenraTec.Tests
         }
 
         [Fact]
-        public void SaveAsWebPWritesAFileThatLoadsBackAndTheListShowsIt()
+        public void RenameOrSaveAsWebPInThePageMakesTheListFollow()
         {
             Ui.Run(delegate
             {
                 Start(P("a1.png"));
                 ucPictureView view = View(tabs.SelectedTab);
 
+                view.txtFileName.Text = "a0";
+                Ui.Call(view, "txtFileName_KeyDown", null, new KeyEventArgs(Keys.Return));
+                Assert.True(File.Exists(P("a0.png")));
+                Assert.Equal("a0.png  ", tabs.SelectedTab.Text);
+                Assert.Contains(P("a0.png"), list.GetAllImageFilePaths());
+                Assert.DoesNotContain(P("a1.png"), list.GetAllImageFilePaths());
+
                 Ui.WithDialogs(delegate(Form form)
                 {
-                    Control name = form.Controls.Cast<Control>().First(c => c is ComboBox && c.Text == "a1.png");
-                    name.Text = P("a1.webp");
+                    Control name = form.Controls.Cast<Control>().First(c => c is ComboBox && c.Text == "a0.png");
+                    name.Text = P("a0.webp");
                     form.Controls.Cast<Control>().OfType<Button>().First(b => b.Text == "Save").PerformClick();
                 }, delegate { Ui.Call(view, "btnSaveAs_Click", null, EventArgs.Empty); });
 
-                using (Image saved = YmImageLoader.LoadFromPath(P("a1.webp")))
+                using (Image saved = YmImageLoader.LoadFromPath(P("a0.webp")))
                     Assert.Equal(new Size(40, 20), saved.Size);
-                Assert.Equal(P("a1.webp"), (string)tabs.SelectedTab.Tag);
-                Assert.Contains(P("a1.webp"), list.GetAllImageFilePaths());
-                Assert.True(File.Exists(P("a1.png")));
+                Assert.Equal(P("a0.webp"), (string)tabs.SelectedTab.Tag);
+                Assert.Contains(P("a0.webp"), list.GetAllImageFilePaths());
+                Assert.True(File.Exists(P("a0.png")));
             });
         }
     }
