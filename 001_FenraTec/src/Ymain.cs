@@ -172,7 +172,6 @@ namespace FenraTec
             if (page != null)
             {
                 GetView(page).SetFilePath(e.NewPath);
-                SyncPage(page);
             }
         }
 
