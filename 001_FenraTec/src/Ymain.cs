@@ -56,10 +56,14 @@ namespace FenraTec
                 last = FindPage(path) ?? AddPage(path);
             }
 
-            if (last != null)
+            if (last == tabPages.SelectedTab)
             {
-                tabPages.SelectedTab = last;
                 ShowPageFile(last);
+            }
+            else if (last != null)
+            {
+                // SelectedIndexChanged shows the page.
+                tabPages.SelectedTab = last;
             }
         }
 
