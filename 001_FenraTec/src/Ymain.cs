@@ -162,6 +162,11 @@ namespace FenraTec
         {
             // Mono's TabControl fails when the page holding the active control is removed.
             ActiveControl = tabPages;
+            // Nor does it show the page taking a selected page's place: select that one first.
+            if (page == tabPages.SelectedTab && tabPages.SelectedIndex < tabPages.TabCount - 1)
+            {
+                tabPages.SelectedIndex++;
+            }
             tabPages.TabPages.Remove(page);
             page.Dispose();
             if (tabPages.TabCount == 0)

@@ -110,19 +110,25 @@ namespace FenraTec.Tests
                 Assert.Equal("", (string)tabs.SelectedTab.Tag);
 
                 list.LoadDirectory(dir);
-                Grid.SelectFiles(new[] { P("c3.psd"), P("d4.webp") });
+                Grid.SelectFiles(new[] { P("b2.JPG"), P("c3.psd"), P("d4.webp") });
                 Menu("mnuOpen");
-                Assert.Equal(2, tabs.TabCount);
-                TabPage hidden = tabs.TabPages.Cast<TabPage>().Single(p => p != tabs.SelectedTab);
-                Assert.False(View(hidden).IsImageLoaded);
-                Assert.Equal(30, View(tabs.SelectedTab).CurrentImage.Width);
+                Assert.Equal(3, tabs.TabCount);
+                TabPage hidden = tabs.TabPages[0], next = tabs.TabPages[1];
+                Assert.False(View(hidden).IsImageLoaded || View(next).IsImageLoaded);
+                Assert.True(View(tabs.SelectedTab).IsImageLoaded);
 
                 tabs.SelectedTab = hidden;
-                Assert.Equal(30, View(hidden).CurrentImage.Height);
+                Assert.True(View(hidden).IsImageLoaded);
                 Assert.Equal(new[] { (string)hidden.Tag }, Grid.GetSelectedPaths());
 
                 Menu("mnuOpen");
-                Assert.Equal(2, tabs.TabCount);
+                Assert.Equal(3, tabs.TabCount);
+
+                // Closing a selected page that is not the last shows the page taking its place.
+                Ui.Field<ToolStripMenuItem>(main, "mnuClosePage").PerformClick();
+                Assert.Same(next, tabs.SelectedTab);
+                Assert.True(next.Visible && View(next).IsImageLoaded);
+                Assert.Equal(new[] { (string)next.Tag }, Grid.GetSelectedPaths());
 
                 Ui.Field<ToolStripMenuItem>(main, "mnuClosePage").PerformClick();
                 Ui.Field<ToolStripMenuItem>(main, "mnuClosePage").PerformClick();
