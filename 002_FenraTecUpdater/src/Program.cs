@@ -44,10 +44,12 @@ namespace FenraTec.Updater
             {
                 try
                 {
-                    var process = Process.GetProcessById(processId);
-                    if (process == null || process.HasExited)
+                    using (var process = Process.GetProcessById(processId))
                     {
-                        break;
+                        if (process == null || process.HasExited)
+                        {
+                            break;
+                        }
                     }
                 }
                 catch
