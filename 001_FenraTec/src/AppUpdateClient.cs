@@ -43,7 +43,7 @@ namespace FenraTec
 
     internal static class AppUpdateSettings
     {
-        private const string DefaultBaseUrl = "http://gallery.example";
+        private const string DefaultBaseUrl = "https://gallery.example";
         private const string DefaultAppId = "FenraTec";
         private const string DefaultLatestPath = "/api/app-updates/latest";
         private const string SettingsFileName = "app_update_settings.txt";
@@ -219,16 +219,14 @@ namespace FenraTec
                     client.DownloadFile(info.DownloadUrl, packagePath);
                 }
 
-                if (!string.IsNullOrEmpty(info.Sha256))
+                // A package whose metadata carries no checksum is refused like one that fails it.
+                string actualSha = ComputeSha256(packagePath);
+                if (string.IsNullOrEmpty(info.Sha256) || !string.Equals(actualSha, info.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
-                    string actualSha = ComputeSha256(packagePath);
-                    if (!string.Equals(actualSha, info.Sha256, StringComparison.OrdinalIgnoreCase))
-                    {
-                        try { File.Delete(packagePath); } catch { }
-                        errorMessage = "更新包校验失败，已取消安装。";
-                        packagePath = null;
-                        return false;
-                    }
+                    try { File.Delete(packagePath); } catch { }
+                    errorMessage = "更新包校验失败，已取消安装。";
+                    packagePath = null;
+                    return false;
                 }
 
                 return true;

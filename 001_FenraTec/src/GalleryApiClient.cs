@@ -297,6 +297,7 @@ namespace FenraTec
             HttpWebResponse httpResp = ex.Response as HttpWebResponse;
             if (httpResp != null && httpResp.StatusCode == HttpStatusCode.RequestEntityTooLarge)
             {
+                httpResp.Close();
                 return "上传数据过大（HTTP 413）。请减少一次上传的图片数量或体积，或请管理员在服务器 appsettings.json 中增大 Storage:MaxRequestBodyBytes，并同步修改 IIS web.config 的 maxAllowedContentLength。";
             }
             try

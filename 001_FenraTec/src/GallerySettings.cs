@@ -6,7 +6,7 @@ namespace FenraTec
 {
     public static class GallerySettings
     {
-        private const string DefaultServerUrl = "http://gallery.example";
+        private const string DefaultServerUrl = "https://gallery.example";
         private const string SettingsFileName = "gallery_settings.txt";
 
         private static string SettingsFilePath

@@ -165,6 +165,9 @@ namespace FenraTec
                 if (string.Equals(items[i].FilePath, filePath, StringComparison.OrdinalIgnoreCase))
                 {
                     items.RemoveAt(i);
+                    // The anchor follows its item, or moves to the one before it when the anchor
+                    // itself is removed.
+                    if (lastAnchorIndex >= i) lastAnchorIndex--;
                     break;
                 }
             }
@@ -249,7 +252,7 @@ namespace FenraTec
         public void BeginRenameSelected()
         {
             // The flag is set before any marshalling, so IsRenaming is already true and clicks are
-            // ignored until the editor opens. If nothing single is selected, the flag stays set.
+            // ignored until the editor opens. If nothing single is selected, the flag is cleared.
             renameFocusPending = true;
             if (InvokeRequired)
             {
@@ -369,6 +372,8 @@ namespace FenraTec
                     if (!ctrl) ClearSelection();
                     for (int i = start; i <= end; i++)
                         items[i].Selected = true;
+                    Invalidate();
+                    OnSelectionChanged();
                 }
                 else if (ctrl)
                 {
@@ -883,7 +888,11 @@ namespace FenraTec
 
         private void BeginRenameSelectedItem()
         {
-            if (SelectedCount != 1) return;
+            if (SelectedCount != 1)
+            {
+                renameFocusPending = false;
+                return;
+            }
             GridItem target = null;
             for (int i = 0; i < items.Count; i++)
             {

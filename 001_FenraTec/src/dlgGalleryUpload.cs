@@ -365,6 +365,16 @@ namespace FenraTec
 			this.DialogResult = DialogResult.OK;
 		}
 
+		// 上传进行中不允许关闭：标题栏关闭按钮与取消按钮一样被拦住，完成后由 RunWorkerCompleted 关闭
+		protected override void OnFormClosing(FormClosingEventArgs e)
+		{
+			if (this.uploadWorker.IsBusy)
+			{
+				e.Cancel = true;
+			}
+			base.OnFormClosing(e);
+		}
+
 		private void btnCancel_Click(object sender, EventArgs e)
 		{
 			// Escape also reaches this handler through CancelButton, so closing is blocked the

@@ -7,6 +7,8 @@ namespace FenraTec
 {
     public partial class frm_systemset : Form
     {
+        private const string KeyTitle = "蓝鲸图片浏览器"; //自定义字符串，在注册表中有一项默认为该字符串
+
         public frm_systemset()
         {
             InitializeComponent();
@@ -18,12 +20,14 @@ namespace FenraTec
         /// </summary>
         public void addRegOpen(string strExtension)
         {
-            string strKeyTitle = "蓝鲸图片浏览器"; //自定义字符串，在注册表中有一项默认为该字符串
+            string strKeyTitle = KeyTitle;
 
             // The extension's default value names the class key that Windows looks up for the open
             // command. When called after SaveReg, this replaces the "Exec" value written there.
-            RegistryKey reg = Registry.ClassesRoot.CreateSubKey(strExtension);
-            reg.SetValue("", strKeyTitle, RegistryValueKind.String);
+            using (RegistryKey reg = Registry.ClassesRoot.CreateSubKey(strExtension))
+            {
+                reg.SetValue("", strKeyTitle, RegistryValueKind.String);
+            }
 
             using (RegistryKey systemType = Registry.ClassesRoot.CreateSubKey(strKeyTitle))
             {
@@ -33,8 +37,11 @@ namespace FenraTec
                 // running file's own name.
                 currentDir = currentDir + "\\FenraTec.exe"; //拼接应用程序可执行路径
 
-                // The quotes around %1 keep a file path that has spaces as one argument.
-                systemType.CreateSubKey("Shell\\Open\\Command").SetValue("", currentDir + " \"%1\"", RegistryValueKind.ExpandString);
+                // Both the program path and %1 are quoted, so paths with spaces survive.
+                using (RegistryKey command = systemType.CreateSubKey("Shell\\Open\\Command"))
+                {
+                    command.SetValue("", "\"" + currentDir + "\" \"%1\"", RegistryValueKind.ExpandString);
+                }
 
             }
 
@@ -106,13 +113,19 @@ namespace FenraTec
         public static void DelReg(string p_FileTypeName)
         {
             // Removes the shared "Exec" class, but only when the extension key exists. The
-            // extension key and its default value stay.
-            RegistryKey r = Registry.ClassesRoot.OpenSubKey("", true);    //此处为根节点的名称
-            RegistryKey rName = r.OpenSubKey(p_FileTypeName);
-            if (rName != null)
+            // extension key stays; its default value goes when it names this program's class
+            // ("Exec" or the title class), and stays when it names another program's.
+            using (RegistryKey r = Registry.ClassesRoot.OpenSubKey("", true))    //此处为根节点的名称
+            using (RegistryKey rName = r.OpenSubKey(p_FileTypeName, true))
             {
-                // Passing false makes this a no-op if "Exec" is already gone.
-                r.DeleteSubKeyTree("Exec", false);  //这是第一层
+                if (rName != null)
+                {
+                    // Passing false makes this a no-op if "Exec" is already gone.
+                    r.DeleteSubKeyTree("Exec", false);  //这是第一层
+                    object className = rName.GetValue("");
+                    if ("Exec".Equals(className) || KeyTitle.Equals(className))
+                        rName.DeleteValue("");
+                }
             }
         }
 
@@ -123,8 +136,8 @@ namespace FenraTec
 
         /// <summary>
         /// Each box is handled on its own. A checked box writes both class keys, and an unchecked
-        /// box removes "Exec". Because "Exec" is shared, unchecking any box removes it for every
-        /// extension, while the title class keys stay.
+        /// box removes "Exec" and the extension's link to this program. Because "Exec" is shared,
+        /// unchecking any box removes it for every extension, while the title class keys stay.
         /// </summary>
         private void button1_Click(object sender, EventArgs e)
         {

@@ -373,6 +373,38 @@ namespace FenraTec
                 }
                 catch (Exception ex)
                 {
+                    // Both passes are undone, so no file is left under a temporary name: a file
+                    // that already reached its new name goes back to its temporary one first, then
+                    // every temporary file takes its old name and listeners follow it back.
+                    List<int> landed = new List<int>();
+                    for (int i = 0; i < paths.Length; i++)
+                    {
+                        try
+                        {
+                            if (backupPaths[i] != null && !File.Exists(backupPaths[i]))
+                            {
+                                File.Move(map[paths[i]], backupPaths[i]);
+                                landed.Add(i);
+                            }
+                        }
+                        catch
+                        {
+                        }
+                    }
+                    for (int i = 0; i < paths.Length; i++)
+                    {
+                        try
+                        {
+                            if (backupPaths[i] == null)
+                                continue;
+                            File.Move(backupPaths[i], paths[i]);
+                            if (landed.Contains(i) && FileRenamed != null)
+                                FileRenamed(this, new ImageFileRenameEventArgs(map[paths[i]], paths[i]));
+                        }
+                        catch
+                        {
+                        }
+                    }
                     MessageBox.Show("自动命名失败：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     RefreshCurrentDirectory();
                 }
@@ -750,6 +782,11 @@ namespace FenraTec
             }
             catch (Exception ex)
             {
+                // The grid, the cache and any running load of the previous folder go too, so
+                // nothing of it stays on show to be renamed or deleted.
+                CancelLoading();
+                ClearThumbnailViews();
+                UpdateStatusText();
                 MessageBox.Show("读取目录失败：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
@@ -1050,6 +1087,8 @@ namespace FenraTec
 
         private void CancelLoading()
         {
+            // Reports the cancelled worker has already queued no longer match and are discarded.
+            loadGeneration++;
             if (loadWorker != null && loadWorker.IsBusy)
                 loadWorker.CancelAsync();
         }
@@ -1224,6 +1263,7 @@ namespace FenraTec
         private static Image CreateThumbnail(string filePath, int maxSize)
         {
             Image srcImage = null;
+            Bitmap thumb = null;
             try
             {
                 srcImage = YmImageLoader.LoadFromPath(filePath);
@@ -1249,7 +1289,7 @@ namespace FenraTec
                 if (newW < 1) newW = 1;
                 if (newH < 1) newH = 1;
 
-                Bitmap thumb = new Bitmap(newW, newH);
+                thumb = new Bitmap(newW, newH);
                 using (Graphics g = Graphics.FromImage(thumb))
                 {
                     // High-quality bicubic sampling and pixel offset keep large reductions smooth,
@@ -1262,6 +1302,8 @@ namespace FenraTec
             }
             catch
             {
+                if (thumb != null)
+                    thumb.Dispose();
                 return null;
             }
             finally
@@ -1273,6 +1315,11 @@ namespace FenraTec
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                CancelLoading();
+                ClearThumbnailCache();
+            }
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);

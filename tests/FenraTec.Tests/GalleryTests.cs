@@ -108,7 +108,9 @@ namespace FenraTec.Tests
                         Ui.Find<ComboBox>(form, "cboTopic").SelectedIndex = 1;
                         Ui.Find<CheckBox>(form, "chkCollectionPublic").Checked = true;
                         Ui.Find<CheckedListBox>(form, "clbFiles").SetItemChecked(0, true);
-                        Ui.Click(form, "btnUpload");
+                        // Closed while the upload runs, the dialog stays until the upload ends.
+                        Ui.Find<Button>(form, "btnUpload").PerformClick();
+                        form.Close();
                     });
                 }, delegate { Menu(list, "mnuUploadToGallery").PerformClick(); });
 

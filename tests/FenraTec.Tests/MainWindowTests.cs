@@ -80,6 +80,23 @@ namespace FenraTec.Tests
             Ui.Field<ToolStripMenuItem>(list, name).PerformClick();
         }
 
+        private void ClickItem(int index, bool shift)
+        {
+            object item = ((System.Collections.IList)Ui.Field<object>(Grid, "items"))[index];
+            Rectangle slot = (Rectangle)item.GetType().GetField("ImageSlotRect").GetValue(item);
+            MouseEventArgs click = new MouseEventArgs(MouseButtons.Left, 1, slot.X + 1, slot.Y + 1, 0);
+            Ui.Shift(shift);
+            try
+            {
+                Ui.Call(Grid, "OnMouseDown", click);
+                Ui.Call(Grid, "OnMouseUp", click);
+            }
+            finally
+            {
+                Ui.Shift(false);
+            }
+        }
+
         [Fact]
         public void FileOnCommandLineLoadsItsFolderWithThumbnailsAndStatusAndOpensInAPage()
         {
@@ -145,6 +162,12 @@ namespace FenraTec.Tests
                 Start(P("a1.png"));
                 TextBox renameBox = Ui.Field<TextBox>(Grid, "renameBox");
 
+                // Asked with several files selected, no rename opens and the grid stays usable.
+                Grid.SelectAll();
+                Grid.BeginRenameSelected();
+                Assert.False(Grid.IsRenaming);
+                Grid.SelectFile(P("a1.png"));
+
                 Ui.WithDialogs(form => Ui.Reply(form, DialogResult.OK), delegate
                 {
                     Grid.BeginRenameSelected();
@@ -172,15 +195,32 @@ namespace FenraTec.Tests
         {
             Ui.Run(delegate
             {
+                File.Copy(P("a1.png"), P("e5.png"));
                 Start(P("a1.png"));
-                Grid.SelectAll();
-
-                Ui.WithDialogs(delegate(Form form)
+                Action<Form> numberFromTrip9 = delegate(Form form)
                 {
+                    if (Ui.MessageText(form) != null)
+                    {
+                        Ui.Reply(form, DialogResult.OK);
+                        return;
+                    }
                     Ui.Find<TextBox>(form, "txtPrefix").Text = "trip";
                     Ui.Find<NumericUpDown>(form, "numStart").Value = 9;
                     Ui.Click(form, "btnOK");
-                }, delegate { Menu("mnuAutoRename"); });
+                };
+
+                // The last file of the selection is gone when its turn comes: the files moved
+                // before it get their own names back.
+                Menu("mnuSortNameAsc");
+                Grid.SelectAll();
+                File.Delete(P("e5.png"));
+                Ui.WithDialogs(numberFromTrip9, delegate { Menu("mnuAutoRename"); });
+                Assert.StartsWith("自动命名失败：", Ui.Messages.Single());
+                Assert.Equal(new[] { "a1.png", "b2.JPG", "c3.psd", "d4.webp", "notes.txt" },
+                    Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+
+                Grid.SelectAll();
+                Ui.WithDialogs(numberFromTrip9, delegate { Menu("mnuAutoRename"); });
 
                 string[] names = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
                 Assert.Equal(new[] { "notes", "trip10", "trip11", "trip12", "trip9" },
@@ -233,6 +273,57 @@ namespace FenraTec.Tests
                 Assert.Equal(3, list.GetAllImageFilePaths().Length);
                 Assert.Equal(1, tabs.TabCount);
                 Assert.Equal("", (string)tabs.SelectedTab.Tag);
+            });
+        }
+
+        [Fact]
+        public void ShiftClickSelectsFromTheAnchorAlsoAfterTheAnchorIsDeleted()
+        {
+            Ui.Run(delegate
+            {
+                Start(P("a1.png"));
+                Menu("mnuSortNameAsc");
+                Label status = Ui.Field<Label>(list, "lblStatus");
+
+                ClickItem(3, false);
+                ClickItem(1, true);
+                Assert.Equal(new[] { P("b2.JPG"), P("c3.psd"), P("d4.webp") }, Grid.GetSelectedPaths());
+                Assert.StartsWith("共 4 张 | 已选 3 张", status.Text);
+
+                Grid.SelectFile(P("d4.webp"));
+                Ui.WithDialogs(form => Ui.Reply(form, DialogResult.Yes), delegate { Menu("mnuDelete"); });
+                ClickItem(0, true);
+                Assert.Equal(new[] { P("a1.png"), P("b2.JPG"), P("c3.psd") }, Grid.GetSelectedPaths());
+            });
+        }
+
+        [Fact]
+        public void ClearingTheListOrOpeningAnUnreadableFolderLeavesNothingOfTheOldFolder()
+        {
+            string locked = Ui.NewFolder();
+            Ui.Run(delegate
+            {
+                Start();
+                Dictionary<string, Image> thumbs = Ui.Field<Dictionary<string, Image>>(list, "thumbCache");
+
+                // Thumbnails the worker made before the clear are not shown afterwards.
+                list.LoadDirectory(dir);
+                System.Threading.Thread.Sleep(1000);
+                list.ClearList();
+                Assert.True(Ui.Pump(() => !Ui.Field<BackgroundWorker>(list, "loadWorker").IsBusy));
+                Ui.Pump(() => false, 200);
+                Assert.Equal(0, Grid.ItemCount);
+                Assert.Empty(thumbs);
+
+                list.LoadDirectory(dir);
+                Assert.True(Ui.Pump(() => thumbs.Count == 4));
+                System.Diagnostics.Process.Start("chmod", "000 " + locked).WaitForExit();
+                Ui.WithDialogs(form => Ui.Reply(form, DialogResult.OK),
+                    delegate { Ui.AsNobody(delegate { list.LoadDirectory(locked); }); });
+                Assert.StartsWith("读取目录失败：", Ui.Messages.Single());
+                Assert.Equal(0, Grid.ItemCount);
+                Assert.Empty(thumbs);
+                Assert.Empty(list.GetAllImageFilePaths());
             });
         }
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -157,6 +158,28 @@ namespace FenraTec.Tests
         public static object Call(object owner, string method, params object[] args)
         {
             return owner.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+        }
+
+        /// <summary>Holds Shift down, or lets it go, in Mono's X11 keyboard state.</summary>
+        public static void Shift(bool down)
+        {
+            object keyboard = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUIX11")
+                .GetField("Keyboard", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Field<byte[]>(keyboard, "key_state_table")[(int)Keys.ShiftKey] = (byte)(down ? 0x80 : 0);
+        }
+
+        [DllImport("libc")]
+        private static extern int setfsuid(int uid);
+
+        /// <summary>
+        /// Runs body with this thread's file access checked as user nobody, so that a folder with
+        /// no rights for others can't be read, also when the tests run as root.
+        /// </summary>
+        public static void AsNobody(Action body)
+        {
+            setfsuid(65534);
+            try { body(); }
+            finally { setfsuid(0); }
         }
 
         public static string NewFolder()

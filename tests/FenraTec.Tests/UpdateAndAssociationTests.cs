@@ -57,15 +57,20 @@ namespace FenraTec.Tests
                                 Assert.Equal("\"" + Application.ExecutablePath + "\" \"%1\"", exec.GetValue(""));
                                 string title = (string)Registry.ClassesRoot.OpenSubKey(".jpg").GetValue("");
                                 string command = (string)Registry.ClassesRoot.OpenSubKey(title + "\\Shell\\Open\\Command").GetValue("");
-                                Assert.EndsWith("FenraTec.exe \"%1\"", command);
+                                Assert.Matches("^\".*FenraTec.exe\" \"%1\"$", command);
+                                // Another program's type, which unchecking must leave to it.
+                                using (RegistryKey gif = Registry.ClassesRoot.CreateSubKey(".gif"))
+                                    gif.SetValue("", "giffile");
                             }
                             else
                             {
                                 Assert.Null(exec);
+                                Assert.Null(Registry.ClassesRoot.OpenSubKey(".jpg").GetValue(""));
                             }
                         }
                     }
                     Assert.Null(Registry.ClassesRoot.OpenSubKey(".png"));
+                    Assert.Equal("giffile", Registry.ClassesRoot.OpenSubKey(".gif").GetValue(""));
                     main.Close();
                 }
             });
@@ -101,6 +106,8 @@ namespace FenraTec.Tests
         [Fact]
         public void NewerPackageIsFoundDownloadedAndCheckedAndOneWithAnotherHashIsRefused()
         {
+            File.Delete(Path.Combine(GallerySettings.GetAppDataDir(), "app_update_settings.txt"));
+            Assert.StartsWith("https://", AppUpdateSettings.LatestInfoUrl);
             using (GalleryStandIn server = new GalleryStandIn())
             {
                 string zip = MakePackage(server.UpdatesDir, "2.0.0.0", "FenraTec.exe");
@@ -119,9 +126,12 @@ namespace FenraTec.Tests
                 Assert.True(client.DownloadPackage(info, out packagePath, out error));
                 Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(packagePath));
 
-                info.Sha256 = new string('0', 64);
-                Assert.False(client.DownloadPackage(info, out packagePath, out error));
-                Assert.Equal("更新包校验失败，已取消安装。", error);
+                foreach (string sha256 in new[] { new string('0', 64), "" })
+                {
+                    info.Sha256 = sha256;
+                    Assert.False(client.DownloadPackage(info, out packagePath, out error));
+                    Assert.Equal("更新包校验失败，已取消安装。", error);
+                }
                 Assert.False(File.Exists(Path.Combine(AppUpdateSettings.UpdateWorkDir, "packages", "FenraTec_v2.0.0.0.zip")));
             }
         }
