@@ -20,16 +20,14 @@ namespace FenraTec
         /// </summary>
         public void addRegOpen(string strExtension)
         {
-            string strKeyTitle = KeyTitle;
-
             // The extension's default value names the class key that Windows looks up for the open
             // command. When called after SaveReg, this replaces the "Exec" value written there.
             using (RegistryKey reg = Registry.ClassesRoot.CreateSubKey(strExtension))
             {
-                reg.SetValue("", strKeyTitle, RegistryValueKind.String);
+                reg.SetValue("", KeyTitle, RegistryValueKind.String);
             }
 
-            using (RegistryKey systemType = Registry.ClassesRoot.CreateSubKey(strKeyTitle))
+            using (RegistryKey systemType = Registry.ClassesRoot.CreateSubKey(KeyTitle))
             {
                 string currentDir = Process.GetCurrentProcess().MainModule.FileName; //获取应用程序启动路径，包含文件名
                 currentDir = System.IO.Path.GetDirectoryName(currentDir); //获取路径
@@ -98,8 +96,8 @@ namespace FenraTec
                 ///第五层目录
                 rName = rName.OpenSubKey("command", true);
                 // Both the program path and %1 are quoted, so paths with spaces survive.
-                string commandStringe = "\"" + _FilePathString + "\" \"%1\"";
-                rName.SetValue("", commandStringe);
+                string commandString = "\"" + _FilePathString + "\" \"%1\"";
+                rName.SetValue("", commandString);
             }
             catch
             {
