@@ -127,7 +127,7 @@ namespace FenraTec
             }
         }
 
-        private void button2_Click(object sender, EventArgs e)
+        private void btnCancel_Click(object sender, EventArgs e)
         {
             Close();
         }
@@ -137,7 +137,7 @@ namespace FenraTec
         /// box removes "Exec" and the extension's link to this program. Because "Exec" is shared,
         /// unchecking any box removes it for every extension, while the title class keys stay.
         /// </summary>
-        private void button1_Click(object sender, EventArgs e)
+        private void btnOK_Click(object sender, EventArgs e)
         {
             if (jpg.Checked)
             {

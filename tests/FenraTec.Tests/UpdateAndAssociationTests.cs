@@ -47,7 +47,7 @@ namespace FenraTec.Tests
                         Ui.WithDialogs(delegate(Form form)
                         {
                             Ui.Find<CheckBox>(form, "jpg").Checked = check;
-                            Ui.Click(form, "button1");
+                            Ui.Click(form, "btnOK");
                         }, delegate { Ui.Field<ToolStripMenuItem>(main, "mnuFileAssociation").PerformClick(); });
 
                         using (RegistryKey exec = Registry.ClassesRoot.OpenSubKey("Exec\\shell\\open\\command"))
