@@ -132,13 +132,12 @@ namespace FenraTec
                     return null;
 
                 JObject resp = JObject.Parse(json);
-                JToken updateToken = resp["update"];
-                if (updateToken == null)
-                    updateToken = resp["data"];
-                if (updateToken == null)
-                    updateToken = resp;
+                JToken update = resp["update"];
+                if (update == null)
+                    update = resp["data"];
+                if (update == null)
+                    update = resp;
 
-                JToken update = updateToken;
                 if (update == null || update.Type == JTokenType.Null)
                     return null;
 
