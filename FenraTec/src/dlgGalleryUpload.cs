@@ -417,7 +417,7 @@ namespace FenraTec
 
 		protected override void Dispose(bool disposing)
 		{
-			if (disposing && (((this.components != null))))
+			if (disposing && (this.components != null))
 			{
 				this.components.Dispose();
 			}
