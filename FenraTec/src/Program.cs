@@ -11,11 +11,11 @@ namespace FenraTec
     {
         const int WS_SHOWNORMAL = 1;
         //定义消息内容
-        public const int CUSTOM_MESSAGE = 0X402;// 1024 +2
-
         /// <summary>
         /// CUSTOM_MESSAGE is 0x402, which is 1026, the same as WM_USER (0x400) plus 2.
         /// </summary>
+        public const int CUSTOM_MESSAGE = 0X402;// 1024 +2
+
         [DllImport("User32.dll")]
         private static extern bool ShowWindowAsync(IntPtr hWnd, int cmdShow);
         //激活采用SetForegroundWindow api
