@@ -1014,10 +1014,10 @@ namespace FenraTec
                 thumbnailGrid1.AddOrUpdateItem(path, Path.GetFileNameWithoutExtension(path), null);
             }
 
-            // Each load gets a new generation number. Progress reports from an older worker
-            // compare unequal and are discarded, because CancelAsync only stops that worker at its
-            // next loop check and reports already queued still arrive.
-            loadGeneration++;
+            // Each load gets a new generation number from the CancelLoading call above. Progress
+            // reports from an older worker compare unequal and are discarded, because CancelAsync
+            // only stops that worker at its next loop check and reports already queued still
+            // arrive.
             int generation = loadGeneration;
             // All paths are loaded, not just the visible ones. When the filter is loosened later,
             // RebuildGridDisplay finds their thumbnails in thumbCache without reloading.
