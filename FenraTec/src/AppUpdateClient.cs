@@ -218,9 +218,9 @@ namespace FenraTec
                     client.DownloadFile(info.DownloadUrl, packagePath);
                 }
 
-                // A package whose metadata carries no checksum is refused like one that fails it.
-                string actualSha = ComputeSha256(packagePath);
-                if (string.IsNullOrEmpty(info.Sha256) || !string.Equals(actualSha, info.Sha256, StringComparison.OrdinalIgnoreCase))
+                // A package whose metadata carries no checksum is refused like one that fails it,
+                // without reading the package for a hash.
+                if (string.IsNullOrEmpty(info.Sha256) || !string.Equals(ComputeSha256(packagePath), info.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
                     try { File.Delete(packagePath); } catch { }
                     errorMessage = "更新包校验失败，已取消安装。";
